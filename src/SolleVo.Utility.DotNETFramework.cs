@@ -183,7 +183,7 @@ namespace SolleVo.Utility.DotNETFramework
         // on the version 1 through 4 key in the registry.
         private static string DotNet1To4()
         {
-            RegistryKey oMachine = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey oMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
             using (RegistryKey oNDP = oMachine.OpenSubKey(DotNETFramework.csDotNet1To4Key))
             {
                 if (oNDP == null)
