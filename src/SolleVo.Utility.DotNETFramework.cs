@@ -183,7 +183,7 @@ namespace SolleVo.Utility.DotNETFramework
         // on the version 1 through 4 key in the registry.
         private static string DotNet1To4()
         {
-            RegistryKey oMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+            using (RegistryKey oMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             using (RegistryKey oNDP = oMachine.OpenSubKey(DotNETFramework.csDotNet1To4Key))
             {
                 if (oNDP == null)
@@ -247,7 +247,7 @@ namespace SolleVo.Utility.DotNETFramework
         {
             // Open the 32-bit view explicitly so the key is found under the 32-bit node even when
             // this runs as a 64-bit process on a 64-bit machine.
-            RegistryKey oMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using (RegistryKey oMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
             using (RegistryKey oNDP = oMachine.OpenSubKey(DotNETFramework.csDotNet45PlusKey, false))
             {
                 // No key or no Release value returns empty, which makes GetInstalledVersion fall
