@@ -148,7 +148,7 @@ namespace SolleVo.Utility.DotNETFramework
             // throws below.
             String[] sParts = sVersion.Split('.');
             // If the version is invalid return an error
-            if (sParts.Length > 4 || sParts.Any( (x) => !IsInteger((string)x) ))
+            if (sParts.Length > 4 || sParts.Any( (x) => !IsInteger(x) ))
             {
                 throw new DotNETVersionException(".NET version must contain 4 or fewer integer components and may optionally end in \" or later\".");
             }
