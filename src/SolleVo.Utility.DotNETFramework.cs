@@ -212,8 +212,7 @@ namespace SolleVo.Utility.DotNETFramework
                             {
                                 // if no value was found in the newer key style, look in the 
                                 // nested keys
-                                string[] oChildKeys = oSubKey.GetSubKeyNames();
-                                foreach (string subKeyName in oChildKeys)
+                                foreach (string subKeyName in oSubKey.GetSubKeyNames())
                                 {
                                     using (RegistryKey oChildKey = oSubKey.OpenSubKey(subKeyName))
                                     {
